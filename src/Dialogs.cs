@@ -47,7 +47,7 @@ public static class Dialogs
     }
 
     static Window Host(App app) =>
-        app.SessionWindows.Values.FirstOrDefault(x => x.Hwnd == Win32.GetForegroundWindow()) ?? app.Main;
+        (Window?)app.SessionWindows.Values.FirstOrDefault(x => x.Hwnd == Win32.GetForegroundWindow()) ?? app.Main;
 
     public static void Fatal(string title, string message)
     {
@@ -70,7 +70,7 @@ public static class Dialogs
         };
         // "Check again" shows the dialog again until the check passes or the user picks Close.
         // Each round is a new fire-and-forget call.
-        if (await Show(app.Main, d) == ContentDialogResult.Primary && !app.CheckFreeRDP(manual: false))
+        if (await Show(app.Main, d) == ContentDialogResult.Primary && !app.CheckFreeRDP(quiet: false))
             FreeRDPMissing(app);
     }
 

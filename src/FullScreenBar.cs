@@ -223,7 +223,7 @@ public sealed class FullScreenBar : Grid
                 case "ctrlaltdel":
                     Add("\uE765", "Ctrl+Alt+Del", "Send Ctrl+Alt+Del", () =>
                     {
-                        if (Session != 0) app.SendCombo(["LeftCtrl", "LeftAlt", "Delete"], Session);
+                        if (Session != 0) app.SendCombo(["LeftCtrl", "LeftAlt", "Delete"], [Session]);
                     });
                     break;
 

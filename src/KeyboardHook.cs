@@ -44,7 +44,8 @@ public sealed class KeyboardHook : IDisposable {
     // The configured release key, as scancode + extended bit. 0 = none.
     uint ReleaseScancode() {
         string name = app.UI.ReleaseKey;
-        return string.IsNullOrEmpty(name) ? 0 :
+        // Pause arrives under the hook's own 0x245 tag (see Hook), not the schema's code.
+        return string.IsNullOrEmpty(name) ? 0 : name == "Pause" ? 0x245 :
             app.Schema.Scancodes.TryGetValue(name, out uint sc) ? sc : 0;
     }
 
@@ -74,7 +75,7 @@ public sealed class KeyboardHook : IDisposable {
 
         // The release key tears down the capture. Checked before everything
         // below and swallowed whole, so the remote never sees it at all.
-        if (down && sc == ReleaseScancode()) { app.ReleaseCapture(keepStage: true); return 1; }
+        if (down && sc == ReleaseScancode()) { app.ReleaseCapture(); return 1; }
 
         uint sent = sc;
         // ctrl+alt+end is the remote screen's ctrl+alt+del: end by itself stays

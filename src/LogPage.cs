@@ -122,7 +122,7 @@ public sealed class LogPage : UserControl {
         if (s.LogCount == lines) return;
         SessionDetail d;
         // On a failed fetch lines is left as it was, so the next Refresh retries.
-        try { d = Core.Get<SessionDetail>("detail", new { s = shown }); }
+        try { d = Core.Get<SessionDetail>("detail", new { id = shown }); }
         catch (CoreException) { return; }
         lines = s.LogCount;
 
