@@ -256,6 +256,8 @@ public sealed class SettingsPage : UserControl
         });
 
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { add, remove, reset } };
+        // The previous Refresh's card still holds barItems, and an element takes only one parent.
+        if (barItems.Parent is Border old) old.Child = null;
         var box = new Border
         {
             Child = barItems, BorderBrush = Ui.Brush("CardStrokeColorDefaultBrush"), BorderThickness = new Thickness(1),
