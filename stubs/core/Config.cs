@@ -91,12 +91,13 @@ public static partial class Config
     public static string? ConnName(string connId) => FindConn(connId)?.Name;
     /// <summary>"" when none is trusted.</summary>
     public static string TrustedFingerprint(string connId) => FindConn(connId)?.Fingerprint ?? "";
-    /// <summary>Stores the fingerprint with the connection and saves the file.</summary>
+    /// <summary>Stores the fingerprint with the connection and saves the file; a refused save is a toast, so the session goes on.</summary>
     public static void Trust(string connId, string fingerprint)
     {
         if (FindConn(connId) is not { } c) return;
         c.Fingerprint = fingerprint;
-        Save();
+        try { Save(); }
+        catch (CoreError e) { Toast(false, e.Message); }
     }
     /// <summary>Passwords live in memory only.</summary>
     public static string? Password(string connId) => passwords.GetValueOrDefault(connId);

@@ -48,7 +48,6 @@ public static partial class Config
                 case "domain": if (v != "") own["domain"] = v; break;
                 case "desktopwidth": own["width"] = v; break;
                 case "desktopheight": own["height"] = v; break;
-                case "screen mode id": own["fullscreen"] = v == "2" ? "true" : "false"; break;
                 case "redirectclipboard": own["redirect_clipboard"] = v == "1" ? "true" : "false"; break;
                 case "audiomode": own["audio"] = v switch { "1" => "remote", "2" => "off", _ => "local" }; break;
                 case "audiocapturemode": own["microphone"] = v == "1" ? "true" : "false"; break;
@@ -109,7 +108,6 @@ public static partial class Config
         void Put(string key, string v) => sb.Append(key).Append(v).Append("\r\n");
         Put("full address:s:", Address(e));
         if (e["user"] != "") Put("username:s:", e["domain"] != "" ? e["domain"] + "\\" + e["user"] : e["user"]);
-        Put("screen mode id:i:", e["fullscreen"] == "true" ? "2" : "1");
         if (e["width"] != "" && e["height"] != "") { Put("desktopwidth:i:", e["width"]); Put("desktopheight:i:", e["height"]); }
         else Put("dynamic resolution:i:", "1");
         Put("redirectclipboard:i:", e["redirect_clipboard"] == "true" ? "1" : "0");
@@ -132,7 +130,6 @@ public static partial class Config
         if (e["domain"] != "") args.Add("/d:" + e["domain"]);
         if (e["security"] != "auto") args.Add("/sec:" + e["security"]);
         args.Add(e["width"] != "" && e["height"] != "" ? $"/size:{e["width"]}x{e["height"]}" : "/dynamic-resolution");
-        if (e["fullscreen"] == "true") args.Add("/f");
         args.Add(e["gfx"] != "true" ? "-gfx" : "/gfx:" + e["codec"] switch { "avc444" => "AVC444", "rfx" => "RFX", "progressive" => "progressive", _ => "AVC420" });
         args.Add(e["redirect_clipboard"] == "true" ? "+clipboard" : "-clipboard");
         args.Add(e["audio"] switch { "remote" => "/audio-mode:1", "off" => "/audio-mode:2", _ => "/sound" });

@@ -235,7 +235,8 @@ sealed class Session
 
     public void Resize(int nw, int nh)
     {
-        if (nw <= 0 || nh <= 0 || ended) return;
+        // A connection with both a width and a height keeps that size.
+        if (nw <= 0 || nh <= 0 || ended || Opt("width") != "" && Opt("height") != "") return;
         if (rec != null) heldSize = nw == w && nh == h ? null : (nw, nh);
         else SetSize(nw, nh);
     }
@@ -417,7 +418,7 @@ sealed class Session
     public void Screenshot()
     {
         if (pix == null) { Config.Toast(false, "There's no picture to save yet"); return; }
-        var (p, cw, ch) = Crop(false);
+        var (p, cw, ch) = Crop(!Config.RecordHidePointer);
         try
         {
             Directory.CreateDirectory(Config.RecordDir);

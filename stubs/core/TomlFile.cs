@@ -18,6 +18,9 @@ public static partial class Config
 {
     static void Save()
     {
+        // Writing over a change made outside GoodRDP would lose it; "reload" reads it first.
+        if (File.Exists(path) && File.GetLastWriteTimeUtc(path) != stamp)
+            throw new CoreError($"{path} was changed outside GoodRDP, so nothing was saved. Close the editors so GoodRDP can read the change, then try again.");
         try { Write(path, groups, conns, true); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { throw new CoreError($"Couldn't save {path}: {e.Message}"); }
         stamp = File.GetLastWriteTimeUtc(path);
