@@ -63,7 +63,8 @@ public sealed class FrameBuffer
         }
         catch (Exception)
         {
-            // Drop the texture and rebuild it next frame.
+            // Dispose of the texture and rebuild it next frame.
+            Bitmap?.Dispose();
             Bitmap = null;
             return false;
         }

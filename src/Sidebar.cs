@@ -38,7 +38,8 @@ public sealed class Sidebar : Grid
 			@"<DataTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation""><TreeViewItem Content=""{Binding Content}"" HorizontalContentAlignment=""Stretch""/></DataTemplate>");
 		// A missing value or an empty string gives an empty set, because RemoveEmptyEntries drops
 		// the empty piece.
-		collapsed = new((Registry.CurrentUser.OpenSubKey(@"Software\GoodRDP")?.GetValue("Collapsed") as string ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries));
+		using (RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\GoodRDP"))
+			collapsed = new((key?.GetValue("Collapsed") as string ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries));
 		RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });                   // search
 		RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });  // tree
 		RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });                   // actions + settings
