@@ -492,11 +492,11 @@ namespace GoodRDP
             {
                 // A hidden remote cursor is shown as a single transparent pixel.
                 var blank = stackalloc byte[4] { 0, 0, 0, 0 };
-                cursor = Cursors2.FromPixels(blank, 1, 1, 0, 0);
+                cursor = InputCursors.FromPixels(blank, 1, 1, 0, 0);
             }
             else if (img.IsDefault == 0 && img.Pixels != null)
             {
-                cursor = Cursors2.FromPixels(img.Pixels, img.W, img.H, img.HotX, img.HotY);
+                cursor = InputCursors.FromPixels(img.Pixels, img.W, img.H, img.HotX, img.HotY);
             }
             // Native pixels are freed whether or not a cursor was built from them.
             if (img.Pixels != null) Go.GoodRDPFree(img.Pixels);

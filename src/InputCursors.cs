@@ -4,7 +4,7 @@ using Microsoft.UI.Input;
 namespace GoodRDP;
 
 /// <summary>Builds a pointer cursor from the remote desktop's BGRA cursor image.</summary>
-public static unsafe class Cursors2
+public static unsafe class InputCursors
 {
     [StructLayout(LayoutKind.Sequential)]
     struct BITMAPV5HEADER
