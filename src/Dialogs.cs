@@ -429,7 +429,7 @@ public static class Dialogs
             return;
         try
         {
-            var results = Core.Get<List<RDPResult>>("exportRDP", new { conn = conn, dir = file.Path }) ?? new();
+            var results = Core.Get<List<RDPResult>>("exportRDP", new { conn, dir = file.Path }) ?? new();
             // The report is shown only when there are errors or notes. Otherwise a toast is
             // enough.
             if (results.Any(r => r.Err != "" || (r.Notes?.Count ?? 0) > 0))

@@ -50,15 +50,15 @@ public sealed class FrameBuffer
             }
             else
             {
-                int x = dirty[0], qy = dirty[1], qw = dirty[2], qh = dirty[3];
-                int need = qw * qh * 4;
+                int dx = dirty[0], dy = dirty[1], dw = dirty[2], dh = dirty[3];
+                int need = dw * dh * 4;
                 // region is kept across frames and reallocated only when the dirty area's byte
                 // count changes.
                 if (region.Length != need)
                     region = new byte[need];
-                for (int row = 0; row < qh; row++)
-                    Buffer.BlockCopy(buf, ((qy + row) * Width + x) * 4, region, row * qw * 4, qw * 4);
-                Bitmap.SetPixelBytes(region, x, qy, qw, qh);
+                for (int row = 0; row < dh; row++)
+                    Buffer.BlockCopy(buf, ((dy + row) * Width + dx) * 4, region, row * dw * 4, dw * 4);
+                Bitmap.SetPixelBytes(region, dx, dy, dw, dh);
             }
         }
         catch (Exception)

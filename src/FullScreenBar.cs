@@ -75,7 +75,7 @@ public sealed class FullScreenBar : Grid
         Padding = new Thickness(4, 2, 4, 2);
         Children.Add(row);
         Visibility = Visibility.Collapsed;
-        Shadow = new Microsoft.UI.Xaml.Media.ThemeShadow();
+        Shadow = new ThemeShadow();
         // ThemeShadow needs Z elevation before it casts a shadow.
         Translation = new Vector3(0, 0, 32);
         PointerEntered += (_, _) => lastInside = DateTime.Now;

@@ -70,12 +70,12 @@ public sealed class Sidebar : Grid
 		tree.Expanding += (_, e) =>  // persist folder expand/collapse; writes during Reload() are suppressed
 		{
 			if (building) return;
-			if ((e.Node.Content as FrameworkElement)?.Tag is ListItem la) { collapsed.Remove(la.Id); SaveCollapsed(); }
+			if ((e.Node.Content as FrameworkElement)?.Tag is ListItem li) { collapsed.Remove(li.Id); SaveCollapsed(); }
 		};
 		tree.Collapsed += (_, e) =>
 		{
 			if (building) return;
-			if ((e.Node.Content as FrameworkElement)?.Tag is ListItem la) { collapsed.Add(la.Id); SaveCollapsed(); }
+			if ((e.Node.Content as FrameworkElement)?.Tag is ListItem li) { collapsed.Add(li.Id); SaveCollapsed(); }
 		};
 		tree.DragItemsCompleted += (_, e) => Moved(e);
 		AutomationProperties.SetName(tree, "Connections");
@@ -311,13 +311,13 @@ public sealed class Sidebar : Grid
 				m.Items.Add(Ui.Item("Edit…", () => app.EditConnection(id), "\uE70F"));
 				m.Items.Add(Ui.Item("Duplicate", () => Duplicate(id), "\uE8C8"));
 				m.Items.Add(Ui.Item("Export as .rdp file…", () => Dialogs.ExportRDP(app, id), "\uEDE1"));
-				ConnItem? ac = app.Conn(id);
-				if (ac != null) m.Items.Add(Ui.Item("Copy address", () =>
+				ConnItem? conn = app.Conn(id);
+				if (conn != null) m.Items.Add(Ui.Item("Copy address", () =>
 				{
 					DataPackage dp = new();
 					// The port is left out when empty or 3389, the default RDP port: host "srv"
 					// with port "3390" copies "srv:3390", and with "3389" it copies "srv".
-					dp.SetText(ac.Port is "" or "3389" ? ac.Host : ac.Host + ":" + ac.Port);
+					dp.SetText(conn.Port is "" or "3389" ? conn.Host : conn.Host + ":" + conn.Port);
 					Clipboard.SetContent(dp);
 				}, "\uE8C8"));
 				bool has = false;
@@ -373,7 +373,7 @@ public sealed class Sidebar : Grid
 		// as target refuses every item in the drag.
 		bool ok = target == null || target.IsGroup;
 		foreach (object? o in e.Items)
-			if (o is TreeViewNode n && n.Content is FrameworkElement fe2 && fe2.Tag is ListItem li)
+			if (o is TreeViewNode n && n.Content is FrameworkElement fe && fe.Tag is ListItem li)
 			{
 				if (ok)
 				{
